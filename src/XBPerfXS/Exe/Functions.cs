@@ -74,7 +74,7 @@ namespace XBPerfXS.Exe
 
                 // Seconds() is truncated to whole seconds for k, so each elapsed figure can be off
                 // by up to one second.
-                k = Convert.ToUInt32(XSharp.Core.Functions.Seconds());
+                k = (uint)XSharp.Core.Functions.Seconds();
                 kTotal = k;
                 cInfo = "Start " + XSharp.RT.Functions.DToC(XSharp.RT.Functions.Today()) + " " + XSharp.Core.Functions.Time();
                 XSharp.Core.Functions.FWrite(hFileLog, cCRLF + cInfo + cCRLF);
@@ -121,7 +121,7 @@ namespace XBPerfXS.Exe
                 // Reopened exclusively (shared = false) for OrdCreate; all three orders go into
                 // the same XBPerf.CDX file.
                 XSharp.RT.Functions.DbUseArea(new __Usual[] { true, "DBFCDX", "XBPerf.DBF", "XBPERF", false, false });
-                k = Convert.ToUInt32(XSharp.Core.Functions.Seconds());
+                k = (uint)XSharp.Core.Functions.Seconds();
 
                 XSharp.RT.Functions.__pushWorkarea("XBPERF");
                 XSharp.RT.Functions.OrdCreate(new __Usual[] { "XBPerf.CDX", "ORDER1", "FIELD1",
@@ -157,7 +157,7 @@ namespace XBPerfXS.Exe
                 // 10-wide string for a match.
                 XSharp.RT.Functions.OrdSetFocus(new __Usual[] { "ORDER2" });
                 XSharp.RT.Functions.__popWorkarea();
-                k = Convert.ToUInt32(XSharp.Core.Functions.Seconds());
+                k = (uint)XSharp.Core.Functions.Seconds();
                 for (i = 1u; i <= n; i = checked(i + 1u))
                 {
                     XSharp.RT.Functions.__pushWorkarea("XBPERF");
@@ -182,7 +182,7 @@ namespace XBPerfXS.Exe
                 XSharp.RT.Functions.DbGoTop();
                 XSharp.RT.Functions.__popWorkarea();
 
-                k = Convert.ToUInt32(XSharp.Core.Functions.Seconds());
+                k = (uint)XSharp.Core.Functions.Seconds();
                 while (!XSharp.RT.Functions.__AreaEval<bool>("XBPERF", () => XSharp.RT.Functions.Eof()))
                 {
                     XSharp.RT.Functions.__pushWorkarea("XBPERF");
@@ -218,7 +218,7 @@ namespace XBPerfXS.Exe
                 XSharp.RT.Functions.DbGoTop();
                 XSharp.RT.Functions.__popWorkarea();
 
-                k = Convert.ToUInt32(XSharp.Core.Functions.Seconds());
+                k = (uint)XSharp.Core.Functions.Seconds();
                 while (!XSharp.RT.Functions.__AreaEval<bool>("XBPERF", () => XSharp.RT.Functions.Eof()))
                 {
                     l = (int)XSharp.RT.Functions.__FieldGetWa("XBPERF", "FIELD2");
@@ -239,7 +239,7 @@ namespace XBPerfXS.Exe
                 XSharp.RT.Functions.DbGoTop();
                 XSharp.RT.Functions.__popWorkarea();
 
-                k = Convert.ToUInt32(XSharp.Core.Functions.Seconds());
+                k = (uint)XSharp.Core.Functions.Seconds();
                 while (!XSharp.RT.Functions.__AreaEval<bool>("XBPERF", () => XSharp.RT.Functions.Eof()))
                 {
                     l = (int)XSharp.RT.Functions.__FieldGetWa("XBPERF", "FIELD2");
