@@ -67,6 +67,7 @@ namespace XSharp.Core
         {
             if (!Handles.Remove(handle, out FileStream stream)) return false;
             stream.Dispose();
+            lastError = 0;
             return true;
         }
 
