@@ -1,8 +1,6 @@
 using System;
 using XSharp;
 
-internal delegate TResult ValueProvider<TResult>();
-
 namespace XBPerfXS.Exe
 {
     public static class Functions
@@ -285,13 +283,13 @@ namespace XBPerfXS.Exe
     /// </summary>
     internal sealed class SourceCodeblock : XSharp.Codeblock
     {
-        private readonly ValueProvider<__Usual> body;
+        private readonly Func<__Usual> body;
         private readonly string source;
 
         /// <summary>
         /// Base argument 0 gives the block zero parameters; Eval ignores any args passed.
         /// </summary>
-        internal SourceCodeblock(ValueProvider<__Usual> body, string source) : base(0)
+        internal SourceCodeblock(Func<__Usual> body, string source) : base(0)
         {
             this.body = body;
             this.source = source;
