@@ -123,19 +123,19 @@ namespace XBPerfXS.Exe
 
                 XSharp.RT.Functions.__pushWorkarea("XBPERF");
                 XSharp.RT.Functions.OrdCreate(new __Usual[] { "XBPerf.CDX", "ORDER1", "FIELD1",
-                    new __Usual((object)new SourceCodeblock(() => XSharp.RT.Functions.__FieldGet("FIELD1"), " {|| _FIELD->FIELD1 }")) });
+                    new __Usual(new SourceCodeblock(() => XSharp.RT.Functions.__FieldGet("FIELD1"), " {|| _FIELD->FIELD1 }")) });
                 XSharp.RT.Functions.__popWorkarea();
 
                 XSharp.RT.Functions.__pushWorkarea("XBPERF");
                 XSharp.RT.Functions.OrdCreate(new __Usual[] { "XBPerf.CDX", "ORDER2", "STR(FIELD2,10)",
-                    new __Usual((object)new SourceCodeblock(() => XSharp.RT.Functions.Str(new __Usual[] { XSharp.RT.Functions.__FieldGet("FIELD2"), 10 }), " {|| Str(_FIELD->FIELD2, 10 ) }")) });
+                    new __Usual(new SourceCodeblock(() => XSharp.RT.Functions.Str(new __Usual[] { XSharp.RT.Functions.__FieldGet("FIELD2"), 10 }), " {|| Str(_FIELD->FIELD2, 10 ) }")) });
                 XSharp.RT.Functions.__popWorkarea();
 
                 XSharp.RT.Functions.__pushWorkarea("XBPERF");
                 // Appending the record number makes every ORDER3 key unique, because every record
                 // has the same FIELD3.
                 XSharp.RT.Functions.OrdCreate(new __Usual[] { "XBPerf.CDX", "ORDER3", "FIELD3+STR(RECNO(),10)",
-                    new __Usual((object)new SourceCodeblock(() => XSharp.RT.Functions.__FieldGet("FIELD3") + XSharp.RT.Functions.Str(new __Usual[] { XSharp.RT.Functions.RecNo(), 10 }), " {|| _FIELD->FIELD3 + Str( Recno(), 10 ) }")) });
+                    new __Usual(new SourceCodeblock(() => XSharp.RT.Functions.__FieldGet("FIELD3") + XSharp.RT.Functions.Str(new __Usual[] { XSharp.RT.Functions.RecNo(), 10 }), " {|| _FIELD->FIELD3 + Str( Recno(), 10 ) }")) });
                 XSharp.RT.Functions.__popWorkarea();
 
                 cInfo = "Reindex of " + XSharp.Core.Functions.AllTrim(XSharp.RT.Functions.Str(new __Usual[] { n, 10 })) + " records:" + XSharp.RT.Functions.Str(new __Usual[] { XSharp.Core.Functions.Seconds() - k, 10, 2 }) + " seconds";
