@@ -190,9 +190,9 @@ namespace XBPerfXS.Exe
                     XSharp.RT.Functions.__popWorkarea();
 
                     XSharp.RT.Functions.__pushWorkarea("XBPERF");
-                    // Rewrites FIELD1 in reverse order of the append, e.g. record 1 becomes "
-                    // 49999         1". This changes ORDER1 keys only, not the ORDER2 order being
-                    // walked.
+                    // Rewrites FIELD1 in reverse order of the append, e.g. record 1 becomes
+                    // "     49999         1". This changes ORDER1 keys only, not the ORDER2 order
+                    // being walked.
                     XSharp.RT.Functions.FieldPut(1, XSharp.RT.Functions.Str(new __Usual[] { checked(n - XSharp.RT.Functions.RecNo()), 10 }) + XSharp.RT.Functions.Str(new __Usual[] { XSharp.RT.Functions.RecNo(), 10 }));
                     XSharp.RT.Functions.__popWorkarea();
 
